@@ -1,0 +1,10 @@
+namespace FlowchartAddIn.Feedback.Appzi.Bridge;
+
+public enum AppziBridgeMessageType
+{
+    Ready,
+    DesiredHeightChanged,
+    Submitted,
+    Dismissed,
+    SurveyLoadError,
+}

@@ -1,0 +1,156 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using FlowchartAddIn.Burn.WPF;
+using FlowchartAddIn.Burn.WPF.Bootstrapper;
+using FlowchartAddIn.Burn.WPF.Services;
+using FlowchartAddIn.Burn.WPF.ViewModels;
+using Newtonsoft.Json.Linq;
+using WixToolset.BootstrapperApplicationApi;
+using Xunit;
+
+namespace FlowchartAddIn.Tests;
+
+/// <summary>
+/// The installer's jobs through FlowchartBootstrapper, ApplicationViewModel and the stand-in engine.
+/// The tests do the host's part of Run (which opens a window): create, track, build the view model, detect.
+/// </summary>
+public class InstallerTests : IDisposable
+{
+    private readonly string _registrationFolder = Path.Combine(Path.GetTempPath(), "FlowchartTests", Guid.NewGuid().ToString("N"));
+
+    public InstallerTests()
+    {
+        InstallerAnalyticsService.IsEnabled = false;
+    }
+
+    public void Dispose()
+    {
+        if (Directory.Exists(_registrationFolder))
+            Directory.Delete(_registrationFolder, true);
+        else if (File.Exists(_registrationFolder))
+            File.Delete(_registrationFolder);
+    }
+
+    private ApplicationViewModel Start(params string[] args)
+    {
+        var bootstrapper = new FlowchartBootstrapper();
+        ManagedBootstrapperApplication.Create(bootstrapper, args, _registrationFolder);
+        InstallerTrackingFlow.Init(bootstrapper.Engine!);
+        var vm = new ApplicationViewModel(bootstrapper);
+        // Handlers run in the order they were added, so this one runs once the view model has handled detect.
+        var detected = new ManualResetEventSlim();
+        bootstrapper.DetectComplete += (_, _) => detected.Set();
+        bootstrapper.Engine!.Detect();
+        Assert.True(detected.Wait(TimeSpan.FromSeconds(10)));
+        return vm;
+    }
+
+    private static void InstallFromWelcome(ApplicationViewModel vm)
+    {
+        Assert.Equal(InstallerPage.Welcome, vm.CurrentPage);
+        vm.InstallCommand.Execute(null);
+        Assert.Equal(InstallerPage.License, vm.CurrentPage);
+        vm.LicenseAccepted = true;
+        vm.LicenseNextCommand.Execute(null);
+    }
+
+    private ApplicationViewModel InstallToFinish()
+    {
+        var vm = Start();
+        InstallFromWelcome(vm);
+        Wait.Until(() => vm.CurrentPage == InstallerPage.Finish);
+        return vm;
+    }
+
+    [Fact]
+    public void FreshInstallGoesFromWelcomeThroughLicenseToFinishAndTracksThePages()
+    {
+        using var listener = new LocalListener();
+        InstallerAnalyticsService.IsEnabled = true;
+        var vm = Start("AnalyticsEndpoint=" + listener.Url);
+
+        InstallFromWelcome(vm);
+        Wait.Until(() => vm.CurrentPage == InstallerPage.Finish);
+
+        Assert.Equal("Installation Complete", vm.FinishTitle);
+        Assert.True(vm.ShowLaunchPowerPoint);
+        Assert.Equal(100, vm.ProgressPercent);
+        // Track does not wait, so the page views may arrive in any order.
+        var welcomeSeen = false;
+        string? body;
+        while (!welcomeSeen && (body = listener.Next()) != null)
+        {
+            var json = JObject.Parse(body);
+            welcomeSeen = (string?)json["event"] == "Installer Page Viewed" && (string?)json["properties"]!["page_name"] == "Welcome"
+                && (string?)json["flow"] == "install";
+        }
+        Assert.True(welcomeSeen);
+
+        vm.IsLaunchPowerPointChecked = false;
+        vm.FinishCommand.Execute(null);
+        Assert.Equal(0, vm.FinalResult);
+    }
+
+    [Theory]
+    [InlineData(LaunchAction.Uninstall, "Uninstallation Complete", false, InstallerPage.Welcome)]
+    [InlineData(LaunchAction.Repair, "Reinstallation Complete", true, InstallerPage.Uninstall)]
+    public void InstalledBundleShowsUninstallPageWhoseActionsEndOnFinish(LaunchAction action, string title, bool launchOption, InstallerPage nextRun)
+    {
+        InstallToFinish();
+        var vm = Start();
+        Assert.Equal(InstallerPage.Uninstall, vm.CurrentPage);
+
+        (action == LaunchAction.Uninstall ? vm.UninstallCommand : vm.ReinstallCommand).Execute(null);
+        Wait.Until(() => vm.CurrentPage == InstallerPage.Finish);
+
+        Assert.Equal(action, vm.LaunchAction);
+        Assert.Equal(title, vm.FinishTitle);
+        Assert.Equal(launchOption, vm.ShowLaunchPowerPoint);
+        Assert.Equal(nextRun, Start().CurrentPage);
+    }
+
+    [Fact]
+    public void FailedApplyShowsTheErrorCodeAndRetryReturnsToWelcome()
+    {
+        // A file where the registration folder should be makes the engine's write fail.
+        Directory.CreateDirectory(Path.GetDirectoryName(_registrationFolder)!);
+        File.WriteAllText(_registrationFolder, "not a folder");
+        var vm = Start();
+
+        InstallFromWelcome(vm);
+        Wait.Until(() => vm.CurrentPage == InstallerPage.Error);
+
+        Assert.True(vm.Status < 0);
+        Assert.Matches("^Error code: [0-9A-F]{8}$", vm.ErrorDetails);
+        vm.RetryCommand.Execute(null);
+        Assert.Equal(InstallerPage.Welcome, vm.CurrentPage);
+    }
+
+    [Fact]
+    public void CancelEndsWith1602Once()
+    {
+        var vm = Start();
+
+        vm.CancelCommand.Execute(null);
+
+        Assert.Equal(1602, vm.FinalResult);
+        Assert.False(vm.TryRequestUserCancelAndShutdown("WindowCloseButton"));
+    }
+
+    [Fact]
+    public void LicenseNextIsRefusedUntilTheLicenseIsAccepted()
+    {
+        var vm = Start();
+        Assert.Equal(InstallerPage.Welcome, vm.CurrentPage);
+        vm.InstallCommand.Execute(null);
+
+        Assert.StartsWith(@"{\rtf", vm.LicenseText);
+        Assert.False(vm.LicenseNextCommand.CanExecute(null));
+        vm.LicenseAccepted = true;
+        Assert.True(vm.LicenseNextCommand.CanExecute(null));
+        vm.LicenseBackCommand.Execute(null);
+        Assert.Equal(InstallerPage.Welcome, vm.CurrentPage);
+    }
+}
