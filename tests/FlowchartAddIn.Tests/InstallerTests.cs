@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using FlowchartAddIn.Burn.WPF;
@@ -109,6 +110,29 @@ public class InstallerTests : IDisposable
         Assert.Equal(title, vm.FinishTitle);
         Assert.Equal(launchOption, vm.ShowLaunchPowerPoint);
         Assert.Equal(nextRun, Start().CurrentPage);
+    }
+
+    [Fact]
+    public void RunningPowerPointHoldsTheActionUntilItIsClosed()
+    {
+        InstallToFinish();
+        var vm = Start();
+        // A process of the test's own named POWERPNT: a copy of sleep.
+        var powerPoint = Path.Combine(_registrationFolder, "POWERPNT");
+        File.Copy("/bin/sleep", powerPoint);
+        using var process = Process.Start(powerPoint, "60");
+
+        vm.UninstallCommand.Execute(null);
+        Assert.Equal(InstallerPage.PowerPointState, vm.CurrentPage);
+        vm.PowerPointCancelCommand.Execute(null);
+        Assert.Equal(InstallerPage.Uninstall, vm.CurrentPage);
+
+        vm.UninstallCommand.Execute(null);
+        vm.PowerPointCloseCommand.Execute(null);
+        Wait.Until(() => vm.CurrentPage == InstallerPage.Finish);
+
+        Assert.True(process.HasExited);
+        Assert.Equal("Uninstallation Complete", vm.FinishTitle);
     }
 
     [Fact]
