@@ -100,7 +100,7 @@ namespace WixToolset.BootstrapperApplicationApi
                 lock (_logLock)
                     File.AppendAllText(LogPath, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {level}: {message}{Environment.NewLine}");
             }
-            catch (IOException)
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {
             }
         }

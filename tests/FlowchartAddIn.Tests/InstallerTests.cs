@@ -57,6 +57,13 @@ public class InstallerTests : IDisposable
         vm.LicenseNextCommand.Execute(null);
     }
 
+    /// <summary>A file where the registration folder should be makes the engine's write fail.</summary>
+    private void MakeRegistrationUnwritable()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(_registrationFolder)!);
+        File.WriteAllText(_registrationFolder, "not a folder");
+    }
+
     private ApplicationViewModel InstallToFinish()
     {
         var vm = Start();
@@ -138,9 +145,7 @@ public class InstallerTests : IDisposable
     [Fact]
     public void FailedApplyShowsTheErrorCodeAndRetryReturnsToWelcome()
     {
-        // A file where the registration folder should be makes the engine's write fail.
-        Directory.CreateDirectory(Path.GetDirectoryName(_registrationFolder)!);
-        File.WriteAllText(_registrationFolder, "not a folder");
+        MakeRegistrationUnwritable();
         var vm = Start();
 
         InstallFromWelcome(vm);
@@ -150,6 +155,34 @@ public class InstallerTests : IDisposable
         Assert.Matches("^Error code: [0-9A-F]{8}$", vm.ErrorDetails);
         vm.RetryCommand.Execute(null);
         Assert.Equal(InstallerPage.Welcome, vm.CurrentPage);
+    }
+
+    [Fact]
+    public void QuietModeAppliesTheCommandsActionWithoutPagesAndEndsWithItsResult()
+    {
+        MakeRegistrationUnwritable();
+        // Run sets quiet mode from the command's display before it builds the view model; it opens no window then.
+        var silentMode = typeof(FlowchartBootstrapper).GetProperty(nameof(FlowchartBootstrapper.IsSilentMode))!;
+        silentMode.SetValue(null, true);
+        try
+        {
+            var bootstrapper = new FlowchartBootstrapper();
+            ManagedBootstrapperApplication.Create(bootstrapper, new[] { "/quiet", "/repair" }, _registrationFolder);
+            var vm = new ApplicationViewModel(bootstrapper);
+            var applied = new ManualResetEventSlim();
+            bootstrapper.ApplyComplete += (_, _) => applied.Set();
+            bootstrapper.Engine!.Detect();
+
+            Assert.True(applied.Wait(TimeSpan.FromSeconds(10)));
+            Assert.Equal(LaunchAction.Repair, vm.LaunchAction);
+            Assert.True(vm.FinalResult < 0);
+            Assert.Equal(vm.Status, vm.FinalResult);
+            Assert.NotEqual(InstallerPage.Error, vm.CurrentPage);
+        }
+        finally
+        {
+            silentMode.SetValue(null, false);
+        }
     }
 
     [Fact]
