@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Messaging;
 using FlowchartAddIn.Feedback;
 using FlowchartAddIn.Feedback.Appzi.Bridge;
@@ -128,12 +130,12 @@ public class FeedbackTests
     }
 
     [Fact]
-    public void SubmitServicePostsTheAnswersWithTheAdditionalData()
+    public async Task SubmitServicePostsTheAnswersWithTheAdditionalData()
     {
         using var listener = new LocalListener();
         var data = new AppziData().Set("key1", "value1").Set("key2", 2);
 
-        new AppziSubmitService(listener.Url).SubmitFeedback("survey-1", JObject.Parse("{\"rating\":5}"), data).Wait();
+        await new AppziSubmitService(listener.Url).SubmitFeedback("survey-1", JObject.Parse("{\"rating\":5}"), data);
 
         var raw = listener.Next()!;
         var body = JObject.Parse(raw);
@@ -145,13 +147,11 @@ public class FeedbackTests
     }
 
     [Fact]
-    public void SubmitServiceFaultsOnAnErrorAnswer()
+    public async Task SubmitServiceFaultsOnAnErrorAnswer()
     {
         using var listener = new LocalListener(500);
 
-        var submit = new AppziSubmitService(listener.Url).SubmitFeedback("survey-1", new JObject(), null);
-
-        Assert.Throws<AggregateException>(() => submit.Wait());
+        await Assert.ThrowsAsync<HttpRequestException>(() => new AppziSubmitService(listener.Url).SubmitFeedback("survey-1", new JObject(), null));
     }
 
     [Fact]
