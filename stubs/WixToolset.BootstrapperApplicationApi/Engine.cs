@@ -18,6 +18,7 @@ namespace WixToolset.BootstrapperApplicationApi
         private readonly Dictionary<string, string> _variables;
         private readonly string _registrationFolder;
         private readonly string _registrationFile;
+        private readonly string _logPath = Path.Combine(Path.GetTempPath(), "BootstrapperEngine.log");
         private readonly BlockingCollection<Action> _work = new BlockingCollection<Action>();
         private readonly object _logLock = new object();
         private LaunchAction _plannedAction;
@@ -31,7 +32,6 @@ namespace WixToolset.BootstrapperApplicationApi
             _registrationFolder = registrationFolder ?? Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Package Cache", "BundleRegistration");
             _registrationFile = Path.Combine(_registrationFolder, "bundle.registration");
-            LogPath = Path.Combine(Path.GetTempPath(), "BootstrapperEngine.log");
 
             var thread = new Thread(() =>
             {
@@ -40,8 +40,6 @@ namespace WixToolset.BootstrapperApplicationApi
             }) { IsBackground = true, Name = "Burn engine" };
             thread.Start();
         }
-
-        public string LogPath { get; }
 
         /// <summary>The code given to Quit, or null while the application has not quit.</summary>
         public int? ExitCode { get; private set; }
@@ -98,7 +96,7 @@ namespace WixToolset.BootstrapperApplicationApi
             try
             {
                 lock (_logLock)
-                    File.AppendAllText(LogPath, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {level}: {message}{Environment.NewLine}");
+                    File.AppendAllText(_logPath, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {level}: {message}{Environment.NewLine}");
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {

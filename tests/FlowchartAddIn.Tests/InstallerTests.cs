@@ -64,9 +64,9 @@ public class InstallerTests : IDisposable
         File.WriteAllText(_registrationFolder, "not a folder");
     }
 
-    private ApplicationViewModel InstallToFinish()
+    private ApplicationViewModel InstallToFinish(params string[] args)
     {
-        var vm = Start();
+        var vm = Start(args);
         InstallFromWelcome(vm);
         Wait.Until(() => vm.CurrentPage == InstallerPage.Finish);
         return vm;
@@ -77,10 +77,7 @@ public class InstallerTests : IDisposable
     {
         using var listener = new LocalListener();
         InstallerAnalyticsService.IsEnabled = true;
-        var vm = Start("AnalyticsEndpoint=" + listener.Url);
-
-        InstallFromWelcome(vm);
-        Wait.Until(() => vm.CurrentPage == InstallerPage.Finish);
+        var vm = InstallToFinish("AnalyticsEndpoint=" + listener.Url);
 
         Assert.Equal("Installation Complete", vm.FinishTitle);
         Assert.True(vm.ShowLaunchPowerPoint);

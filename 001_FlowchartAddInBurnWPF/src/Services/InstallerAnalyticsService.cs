@@ -36,9 +36,12 @@ namespace FlowchartAddIn.Burn.WPF.Services
         /// <summary>Takes what the bundle knows: its version, the engine's log and the endpoint (null: the default).</summary>
         public void Configure(IEngine engine, string bundleVersion, string? endpoint)
         {
-            _engine = engine;
-            _bundleVersion = bundleVersion;
-            _endpoint = endpoint ?? Constants.AnalyticsEndpoint;
+            lock (_lock)
+            {
+                _engine = engine;
+                _bundleVersion = bundleVersion;
+                _endpoint = endpoint ?? Constants.AnalyticsEndpoint;
+            }
         }
 
         /// <summary>Opens a new session for the install, uninstall or repair flow.</summary>
