@@ -67,7 +67,7 @@ public class Controller
                 SetCalculatedHeight(message.Height.Value);
             
             if (message.Width.HasValue)
-                AnimateWindowProperty("Width", _mainWindow.Width, message.Width.Value);
+                AnimateWindowProperty("Width", _mainWindow.Width, message.Width.Value / GetDpiScale());
         });
     }
 

@@ -70,8 +70,18 @@ public class AppziVm : ObservableObject, IDisposable
         // reloads the page, so a second controller is not created.
         if (!wv2.IsInitialized || wv2.CoreWebView2 == null)
         {
-            _controller = new AppziWebViewSurveyController(wv2, _messenger, _tempFilesService);
-            await _controller.InitializeAsync(_surveyId);
+            try
+            {
+                _controller = new AppziWebViewSurveyController(wv2, _messenger, _tempFilesService);
+                await _controller.InitializeAsync(_surveyId);
+            }
+            catch (Exception ex)
+            {
+                // A missing browser runtime or a failed environment start shows Failed instead of
+                // escaping this async void handler.
+                Log.Error("AppziVm failed to start the survey browser. Error: " + ex);
+                SurveyStatus = SurveyLoadStatus.Failed;
+            }
         }
         else
         {
