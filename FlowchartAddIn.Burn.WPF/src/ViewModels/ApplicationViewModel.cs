@@ -5,7 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using FlowchartAddIn.Burn.WPF.Bootstrapper;
-using FlowchartAddIn.Burn.WPF.Helper;
+using FlowchartAddIn.Burn.WPF.Helpers;
 using FlowchartAddIn.Burn.WPF.Services;
 using WixToolset.BootstrapperApplicationApi;
 

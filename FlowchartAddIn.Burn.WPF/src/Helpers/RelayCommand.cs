@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Input;
 
-namespace FlowchartAddIn.Burn.WPF.Helper
+namespace FlowchartAddIn.Burn.WPF.Helpers
 {
     /// <summary>An ICommand over delegates; WPF re-queries CanExecute whenever its input state changes.</summary>
     public class RelayCommand : ICommand
