@@ -42,11 +42,9 @@ public class Controller
     /// </summary>
     private IAppziData? BuildAdditionalData()
     {
-        var additionalData = new AppziData()
+        return new AppziData()
             .Set("key1", "value1")
             .Set("key2", 2);
-        
-        return additionalData;
     }
 
     private void RegisterToMessages()

@@ -533,10 +533,9 @@ namespace FlowchartAddIn.Burn.WPF.ViewModels
                     FinishTitle = "Uninstallation Complete";
                     FinishSubtitle = "Torsavan Flowchart has been removed from your computer.";
                     ShowLaunchPowerPoint = false;
-                    double uninstallDuration = GetElapsedSeconds();
                     InstallerAnalyticsService.Instance.TrackSync("Uninstall Completed", new Dictionary<string, object>
                     {
-                        ["duration_seconds"] = uninstallDuration
+                        ["duration_seconds"] = GetElapsedSeconds()
                     });
                     break;
                 case LaunchAction.Repair:

@@ -11,8 +11,7 @@ public class AppziIds
     { 
         get
         {
-            var surveyId = "00000000-0000-0000-0000-000000000000";
-            return new Guid(surveyId);
+            return new Guid("00000000-0000-0000-0000-000000000000");
         }
     }
     
@@ -20,8 +19,7 @@ public class AppziIds
     {
         get
         {
-            var portalId = "YOUR_PORTAL_ID";
-            return portalId;
+            return "YOUR_PORTAL_ID";
         }
     }
 

@@ -57,6 +57,6 @@ public class Constants
     /// <summary>
     /// Literal Z with no offset conversion, so the value must already be in UTC when formatted.
     /// </summary>
-    public const string DateTimeFormatInfo = "yyyy-MM-ddTHH:mm:ssZ";
+    public const string DateTimeFormat = "yyyy-MM-ddTHH:mm:ssZ";
     
 }

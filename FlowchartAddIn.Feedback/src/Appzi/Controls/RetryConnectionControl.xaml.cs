@@ -43,6 +43,6 @@ public partial class RetryConnectionControl : UserControl
     public object RetryButtonCommandParameter
     {
         set { SetValue(RetryButtonCommandParameterProperty, value); }
-        get { return (object)GetValue(RetryButtonCommandParameterProperty); }
+        get { return GetValue(RetryButtonCommandParameterProperty); }
     }
 }

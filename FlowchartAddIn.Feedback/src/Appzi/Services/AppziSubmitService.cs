@@ -34,7 +34,7 @@ public class AppziSubmitService
             ["surveyId"] = surveyId,
             ["feedback"] = feedback,
             ["additionalData"] = data,
-            ["createdAt"] = DateTime.UtcNow.ToString(Constants.DateTimeFormatInfo, CultureInfo.InvariantCulture),
+            ["createdAt"] = DateTime.UtcNow.ToString(Constants.DateTimeFormat, CultureInfo.InvariantCulture),
         };
 
         using var content = new StringContent(body.ToString(), Encoding.UTF8, "application/json");
